@@ -1,0 +1,13 @@
+// Stand-in for the two members of BepInEx's own Harmony build that Lib.Harmony lacks; both hand on
+// to Lib.Harmony.
+using System;
+
+namespace HarmonyLib
+{
+    public static class HarmonyXExtensions
+    {
+        public static void PatchAll(this Harmony harmony, Type type) => harmony.CreateClassProcessor(type).Patch();
+
+        public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);
+    }
+}
