@@ -455,12 +455,18 @@ namespace DarkFogWorkshop
                 // 不让材料转化超过矩阵手里够数的算力。
                 double usable = need;
                 // Conversion cannot use more points than the matrices in slot 1 hold. Example:
-                // need 6, one matrix worth 4, so usable is 4 and the ratio is 2/3.
+                // need 6, one matrix worth 4, so usable is 4 and the ratio is 2/3. The part of each
+                // slot's budget that no matrix covers is taken back out of its fraction.
                 if (usable > matrixCount * matrixPoints)
                 {
                     usable = matrixCount * matrixPoints;
                     double ratio = need > 0 ? usable / need : 0;
-                    for (int k = 0; k < assigned.Length; k++) assigned[k] *= ratio;
+                    for (int k = 0; k < assigned.Length; k++)
+                    {
+                        state.materialPartial[k] = Math.Max(0, state.materialPartial[k] - assigned[k] * (1 - ratio));
+                        matnowAt[k] = state.materialPartial[k];
+                        assigned[k] *= ratio;
+                    }
                 }
 
                 // 按算力折算本帧消耗的矩阵枚数；不足一枚时按配置累积零头。

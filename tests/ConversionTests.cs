@@ -46,6 +46,17 @@ namespace DarkFogWorkshop.Tests
         }
 
         [Fact]
+        public void EmptyMatrixSlot_CarriesNoPointsForLater()
+        {
+            using var world = new World();
+            world.Workshop.storage[0].count = 0;
+            Host.RunFrames(600);
+            world.Workshop.storage[0].count = 1000;
+            Host.RunFrames(3600);
+            Assert.Equal(new[] { 1000 - 432, 144, 48, 24, 0, 0 }, world.Counts(world.Workshop));
+        }
+
+        [Fact]
         public void ChangedMatrixType_DropsCarriedPoints()
         {
             using var world = new World();
