@@ -201,21 +201,21 @@ namespace DarkFogWorkshop
             // Only the returned false disables it.
             if (room <= 0) { state.metadataPartial = 0; return true; }
 
-            long star = GameMain.data.GetClusterSeedKey();
-            long icarus = DSPGame.propertySystem.GetItemAvaliableProperty(star, matrix.itemId);
-            if (icarus <= 0) { state.metadataPartial = 0; return true; }
+            long seedKey = GameMain.data.GetClusterSeedKey();
+            long available = DSPGame.propertySystem.GetItemAvaliableProperty(seedKey, matrix.itemId);
+            if (available <= 0) { state.metadataPartial = 0; return true; }
 
             double budget = Math.Max(1, ModConfig.MetadataMatrixPerMinute.Value) / TicksPerMinute;
             state.metadataPartial += budget;
             // Only whole matrices move. The amount is limited by the free room and the metadata
             // available, and the fraction carries over. Example: 60 per minute gives 60 / 3600 per
             // call, so about one matrix every 60 calls.
-            int amount = (int)Math.Min(Math.Floor(state.metadataPartial), Math.Min(room, icarus));
+            int amount = (int)Math.Min(Math.Floor(state.metadataPartial), Math.Min(room, available));
             if (amount <= 0) return true;
 
             // The metadata is charged to the cluster seed key and recorded in history before the
             // slot count rises. The same amount goes into both.
-            DSPGame.propertySystem.AddItemConsumption(star, matrix.itemId, amount);
+            DSPGame.propertySystem.AddItemConsumption(seedKey, matrix.itemId, amount);
             GameMain.data.history.AddPropertyItemConsumption(matrix.itemId, amount, true);
             matrix.count += amount;
             // matrix is a copy of the slot struct. Without writing it back, the added count is
@@ -313,7 +313,7 @@ namespace DarkFogWorkshop
 
             if (storage == null || storage.Length <= 1)
             {
-                SettleDbg(station, state, "槽位不足", "");
+                LogDiagnostic(station, state, "槽位不足", "");
                 return;
             }
 
@@ -323,7 +323,7 @@ namespace DarkFogWorkshop
                 && storage[MatrixSlot].localLogic == ELogisticStorage.None;
             if (storage[MatrixSlot].localLogic != ELogisticStorage.Demand && !metadataMode)
             {
-                SettleDbg(station, state, "未勾本地需求",
+                LogDiagnostic(station, state, "未勾本地需求",
                     $"第1格物品={storage[0].itemId} localLogic={storage[0].localLogic}");
                 return;
             }
@@ -332,7 +332,7 @@ namespace DarkFogWorkshop
             double matrixPoints = MatrixPointsOf(matrixId);
             if (matrixPoints <= 0)
             {
-                SettleDbg(station, state, "第1格不是科学矩阵", $"itemId={matrixId}");
+                LogDiagnostic(station, state, "第1格不是科学矩阵", $"itemId={matrixId}");
                 return;
             }
 
@@ -340,7 +340,7 @@ namespace DarkFogWorkshop
             // clears them and every material fraction.
             if (state.matrixPartialItem != matrixId)
             {
-                SettleDbg(station, state, "矩阵类型变化，清空算力累积",
+                LogDiagnostic(station, state, "矩阵类型变化，清空算力累积",
                     $"旧={state.matrixPartialItem} 新={matrixId} " +
                     $"旧零头={state.partialPoints:0.##}");
                 state.matrixPartialItem = matrixId;
@@ -360,14 +360,14 @@ namespace DarkFogWorkshop
             state.unusedPoints = 0;
             if (budget <= 0)
             {
-                SettleDbg(station, state, "本帧算力为0", $"矩阵单价={matrixPoints}");
+                LogDiagnostic(station, state, "本帧算力为0", $"矩阵单价={matrixPoints}");
                 return;
             }
 
             double[] assigned = new double[OutputSlotCapacity];     // 本帧算力快照
             int[] itemIdAt = new int[OutputSlotCapacity];         // 第 i 位在做什么
             double[] costAt = new double[OutputSlotCapacity];     // 第 i 位的「一枚点数」（配置里的材料价格）
-            double[] matnowAt = new double[OutputSlotCapacity];    // 第 i 位的累积点数，用于日志
+            double[] partialPointsAt = new double[OutputSlotCapacity];    // 第 i 位的累积点数，用于日志
 
             // 矩阵喷涂增产剂后按等级放大材料产出；未喷涂时系数为 1。
             double materialIncMul = IncOutputMultiplier(station);
@@ -415,12 +415,12 @@ namespace DarkFogWorkshop
                 // 640, or at 10 when full.
                 double cap = point * (hasRoom ? PartialCapUnits : 1);
                 if (state.materialPartial[outIdx] > cap) state.materialPartial[outIdx] = cap;
-                matnowAt[outIdx] = state.materialPartial[outIdx];
+                partialPointsAt[outIdx] = state.materialPartial[outIdx];
             }
 
             if (active == 0)
             {
-                SettleDbg(station, state, "第2/3/4格没有黑雾材料",
+                LogDiagnostic(station, state, "第2/3/4格没有黑雾材料",
                     $"第1格={matrixId} 数量={storage[0].count}");
                 return;
             }
@@ -431,7 +431,7 @@ namespace DarkFogWorkshop
             {
                 state.consumedMatrices = 0;
                 state.producedTotal = 0;
-                SettleDbg(station, state, "材料槽位全满，跳过消耗",
+                LogDiagnostic(station, state, "材料槽位全满，跳过消耗",
                     $"材料种数={active} 第1格={matrixId} 存量={storage[0].count}");
                 return;
             }
@@ -442,7 +442,7 @@ namespace DarkFogWorkshop
             state.activeKinds = active;
 
             int consume = 0;                         // 本帧实际打掉的矩阵枚数
-            int[] out_ids = null;
+            int[] producedPairs = null;
             double materialUsedPoints = 0;
             double pointsSpent = 0;
 
@@ -464,7 +464,7 @@ namespace DarkFogWorkshop
                     for (int k = 0; k < assigned.Length; k++)
                     {
                         state.materialPartial[k] = Math.Max(0, state.materialPartial[k] - assigned[k] * (1 - ratio));
-                        matnowAt[k] = state.materialPartial[k];
+                        partialPointsAt[k] = state.materialPartial[k];
                         assigned[k] *= ratio;
                     }
                 }
@@ -476,11 +476,11 @@ namespace DarkFogWorkshop
                     // tick's budget is usually below one matrix, so consumption normally comes
                     // from the accumulated fraction. Example: 0.5 per tick at 10 points per matrix
                     // burns one matrix every 20 ticks.
-                    double wholePoints = Math.Floor(usable / matrixPoints);
-                    if (wholePoints >= 1)
+                    double wholeMatrices = Math.Floor(usable / matrixPoints);
+                    if (wholeMatrices >= 1)
                     {
                         state.partialPoints = 0;
-                        consume = (int)Math.Min(wholePoints, matrixCount);
+                        consume = (int)Math.Min(wholeMatrices, matrixCount);
                     }
                     else if (ModConfig.AccumulatePartialPoints.Value && matrixCount > 0)
                     {
@@ -505,8 +505,8 @@ namespace DarkFogWorkshop
                         for (int i = OutputSlotFirst; i <= lastOutput; i++)
                         {
                             int outIdx = i - 1;
-                            double uc = costAt[outIdx];
-                            if (uc <= 0) continue;
+                            double unitCost = costAt[outIdx];
+                            if (unitCost <= 0) continue;
 
                             ref StationStore dst = ref storage[i];
                             double slotRoom = dst.max - dst.count;
@@ -514,11 +514,11 @@ namespace DarkFogWorkshop
 
                             // Spray lowers the price of each material. Example: 10 points at ×1.25
                             // costs 8 points each.
-                            double slotCost = uc / materialIncMul;
-                            double neededPoints = state.materialPartial[outIdx];
+                            double slotCost = unitCost / materialIncMul;
+                            double accumulatedPoints = state.materialPartial[outIdx];
                             // Only whole materials are made, limited by the free room in the slot.
                             // The leftover points stay in the fraction for later frames.
-                            double want = Math.Floor(neededPoints / slotCost);
+                            double want = Math.Floor(accumulatedPoints / slotCost);
                             if (want > slotRoom) want = slotRoom;
                             if (want <= 0) continue;
 
@@ -529,7 +529,7 @@ namespace DarkFogWorkshop
                             made += produced;
                             // Two slots holding the same material add into one pair, so statistics
                             // get a single entry per item.
-                            out_ids = AddCount(out_ids, dst.itemId, produced);
+                            producedPairs = AddCount(producedPairs, dst.itemId, produced);
                             materialUsedPoints += spent;
                         }
                     }
@@ -545,20 +545,20 @@ namespace DarkFogWorkshop
                 // 产出不为 0 才登记生产；消耗只要本帧真消耗了就登记。
                 if (consume > 0)
                     RegisterConsume(consumeRegister, matrixId, consume);
-                if (made > 0 && out_ids != null && productRegister != null)
-                    for (int p = 0; p < out_ids.Length; p += 2)
-                        RegisterProduce(productRegister, out_ids[p], out_ids[p + 1]);
+                if (made > 0 && producedPairs != null && productRegister != null)
+                    for (int p = 0; p < producedPairs.Length; p += 2)
+                        RegisterProduce(productRegister, producedPairs[p], producedPairs[p + 1]);
 
                 state.active = true;
             }
-            SettleDbg(station, state, "已结算", $"第1格={matrixId} 槽内存量={storage[0].count} 单价={matrixPoints:0.##} " +
+            LogDiagnostic(station, state, "已结算", $"第1格={matrixId} 槽内存量={storage[0].count} 单价={matrixPoints:0.##} " +
                         $"需算力={need:0.##} 用掉算力={pointsSpent:0.##} 材料种数={state.activeKinds} " +
                         $"本帧消耗={consume} 本帧产出={state.producedTotal}");
             // 纠错级别：消耗明细只在「本帧真的在跑」时才留一条，
             // 让人看见哪些槽这一帧消耗、哪些槽这一帧累积
             if (ModConfig.VerboseLog.Value)
                 if (consume > 0 || state.producedTotal > 0)
-                    LogSlotDetail(station, storage, lastOutput, matnowAt,
+                    LogSlotDetail(station, storage, lastOutput, partialPointsAt,
                                   costAt, consume, state);
         }
 
@@ -590,8 +590,8 @@ namespace DarkFogWorkshop
         /// <summary>
         /// 诊断：每 120 帧（约 2 秒）打印一次当前阶段和消耗/产出状态。
         /// </summary>
-        private static void SettleDbg(StationComponent station, State state,
-                                      string stage, string extra)
+        private static void LogDiagnostic(StationComponent station, State state,
+                                          string stage, string extra)
         {
             if (!ModConfig.DiagnosticLog.Value) return;
             // Throttled per station to one line every 120 ticks, whichever stage is logging.
