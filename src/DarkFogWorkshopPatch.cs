@@ -146,7 +146,7 @@ namespace DarkFogWorkshop
             // Refill is allowed only while slot 1 holds a science matrix and its local logic is
             // None.
             if (station == null || station.storage == null || station.storage.Length == 0) return false;
-            StationStore matrix = station.storage[0];
+            StationStore matrix = station.storage[MatrixSlot];
             return matrix.localLogic == ELogisticStorage.None && IsScienceMatrix(matrix.itemId);
         }
 
@@ -195,7 +195,7 @@ namespace DarkFogWorkshop
             State state = GetState(station);
             StationStore[] storage = station.storage;
             if (storage == null || storage.Length == 0) return false;
-            StationStore matrix = storage[0];
+            StationStore matrix = storage[MatrixSlot];
             int room = matrix.max - matrix.count;
             // A full slot or no metadata keeps the station enabled and only drops the fraction.
             // Only the returned false disables it.
@@ -220,7 +220,7 @@ namespace DarkFogWorkshop
             matrix.count += amount;
             // matrix is a copy of the slot struct. Without writing it back, the added count is
             // lost.
-            storage[0] = matrix;
+            storage[MatrixSlot] = matrix;
             state.metadataPartial -= amount;
             return true;
         }
@@ -324,7 +324,7 @@ namespace DarkFogWorkshop
             if (storage[MatrixSlot].localLogic != ELogisticStorage.Demand && !metadataMode)
             {
                 LogDiagnostic(station, state, "未勾本地需求",
-                    $"第1格物品={storage[0].itemId} localLogic={storage[0].localLogic}");
+                    $"第1格物品={storage[MatrixSlot].itemId} localLogic={storage[MatrixSlot].localLogic}");
                 return;
             }
 
@@ -421,7 +421,7 @@ namespace DarkFogWorkshop
             if (active == 0)
             {
                 LogDiagnostic(station, state, "第2/3/4格没有黑雾材料",
-                    $"第1格={matrixId} 数量={storage[0].count}");
+                    $"第1格={matrixId} 数量={storage[MatrixSlot].count}");
                 return;
             }
             state.activeKinds = active;
@@ -432,7 +432,7 @@ namespace DarkFogWorkshop
                 state.consumedMatrices = 0;
                 state.producedTotal = 0;
                 LogDiagnostic(station, state, "材料槽位全满，跳过消耗",
-                    $"材料种数={active} 第1格={matrixId} 存量={storage[0].count}");
+                    $"材料种数={active} 第1格={matrixId} 存量={storage[MatrixSlot].count}");
                 return;
             }
 
@@ -450,7 +450,7 @@ namespace DarkFogWorkshop
             // other code that locks the same array.
             lock (storage)
             {
-                int matrixCount = storage[0].count;
+                int matrixCount = storage[MatrixSlot].count;
 
                 // 不让材料转化超过矩阵手里够数的算力。
                 double usable = need;
@@ -551,7 +551,7 @@ namespace DarkFogWorkshop
 
                 state.active = true;
             }
-            LogDiagnostic(station, state, "已结算", $"第1格={matrixId} 槽内存量={storage[0].count} 单价={matrixPoints:0.##} " +
+            LogDiagnostic(station, state, "已结算", $"第1格={matrixId} 槽内存量={storage[MatrixSlot].count} 单价={matrixPoints:0.##} " +
                         $"需算力={need:0.##} 用掉算力={pointsSpent:0.##} 材料种数={state.activeKinds} " +
                         $"本帧消耗={consume} 本帧产出={state.producedTotal}");
             // 纠错级别：消耗明细只在「本帧真的在跑」时才留一条，
@@ -741,7 +741,7 @@ namespace DarkFogWorkshop
         {
             StationStore[] storage = station?.storage;
             if (storage == null || storage.Length == 0) return 1;
-            return 1 + IncBonusRatio(IncLevelOf(storage[0]));
+            return 1 + IncBonusRatio(IncLevelOf(storage[MatrixSlot]));
         }
 
         /// <summary>科学矩阵的点数；不是科学矩阵返回 0。</summary>
@@ -795,7 +795,7 @@ namespace DarkFogWorkshop
         {
             StationStore[] storage = station?.storage;
             return storage != null && storage.Length != 0
-                && storage[0].localLogic == ELogisticStorage.Demand;
+                && storage[MatrixSlot].localLogic == ELogisticStorage.Demand;
         }
 
         /// <summary>第 1 格是本地需求的科学矩阵，第 2~4 格里至少有一种黑雾材料。</summary>
@@ -803,8 +803,8 @@ namespace DarkFogWorkshop
         {
             StationStore[] storage = station?.storage;
             if (storage == null || storage.Length <= 1) return false;
-            if (storage[0].localLogic != ELogisticStorage.Demand) return false;
-            if (!IsScienceMatrix(storage[0].itemId)) return false;
+            if (storage[MatrixSlot].localLogic != ELogisticStorage.Demand) return false;
+            if (!IsScienceMatrix(storage[MatrixSlot].itemId)) return false;
             // Only slots 2 to 4 are checked, fewer if the station has fewer slots. Example: length
             // 3 checks indices 1 and 2.
             int check = Math.Min(OutputSlotFirst + 2, storage.Length - 1);
@@ -833,15 +833,15 @@ namespace DarkFogWorkshop
 
             int materials = CountMaterials(station);
             double matrixPoint = storage != null && storage.Length != 0
-                ? MatrixPointsOf(storage[0].itemId) : 0;
+                ? MatrixPointsOf(storage[MatrixSlot].itemId) : 0;
             double incMul = IncOutputMultiplier(station);
             int incLv = storage != null && storage.Length != 0
-                ? IncLevelOf(storage[0]) : 0;
+                ? IncLevelOf(storage[MatrixSlot]) : 0;
             double techPct = TechSpeedScale() * 100.0;
 
             if (storage != null && storage.Length != 0)
             {
-                int matrixId = storage[0].itemId;
+                int matrixId = storage[MatrixSlot].itemId;
 
                 // 游戏动态显示的 Y：矩阵转化算力速度
                 sb.AppendLine(Line(DarkFogWorkshop.Tr("当前矩阵转化算力速度 Y ", "current matrix conversion speed Y ")
