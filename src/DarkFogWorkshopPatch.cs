@@ -498,40 +498,38 @@ namespace DarkFogWorkshop
                 int made = 0;
                 if (consume > 0)
                 {
+                    // 先按增产剂点数扣掉矩阵，再对每个材料槽独立按累积点数
+                    // 兑换，能放多少放多少。
+                    ConsumeMatrixWithInc(ref storage[MatrixSlot], consume);
+                    for (int i = OutputSlotFirst; i <= lastOutput; i++)
                     {
-                        // 先按增产剂点数扣掉矩阵，再对每个材料槽独立按累积点数
-                        // 兑换，能放多少放多少。
-                        ConsumeMatrixWithInc(ref storage[MatrixSlot], consume);
-                        for (int i = OutputSlotFirst; i <= lastOutput; i++)
-                        {
-                            int outIdx = i - 1;
-                            double unitCost = costAt[outIdx];
-                            if (unitCost <= 0) continue;
+                        int outIdx = i - 1;
+                        double unitCost = costAt[outIdx];
+                        if (unitCost <= 0) continue;
 
-                            ref StationStore dst = ref storage[i];
-                            double slotRoom = dst.max - dst.count;
-                            if (slotRoom <= 0) continue;
+                        ref StationStore dst = ref storage[i];
+                        double slotRoom = dst.max - dst.count;
+                        if (slotRoom <= 0) continue;
 
-                            // Spray lowers the price of each material. Example: 10 points at ×1.25
-                            // costs 8 points each.
-                            double slotCost = unitCost / materialIncMul;
-                            double accumulatedPoints = state.materialPartial[outIdx];
-                            // Only whole materials are made, limited by the free room in the slot.
-                            // The leftover points stay in the fraction for later frames.
-                            double want = Math.Floor(accumulatedPoints / slotCost);
-                            if (want > slotRoom) want = slotRoom;
-                            if (want <= 0) continue;
+                        // Spray lowers the price of each material. Example: 10 points at ×1.25
+                        // costs 8 points each.
+                        double slotCost = unitCost / materialIncMul;
+                        double accumulatedPoints = state.materialPartial[outIdx];
+                        // Only whole materials are made, limited by the free room in the slot.
+                        // The leftover points stay in the fraction for later frames.
+                        double want = Math.Floor(accumulatedPoints / slotCost);
+                        if (want > slotRoom) want = slotRoom;
+                        if (want <= 0) continue;
 
-                            int produced = (int)want;
-                            dst.count += produced;
-                            double spent = produced * slotCost;
-                            state.materialPartial[outIdx] = Math.Max(0, state.materialPartial[outIdx] - spent);
-                            made += produced;
-                            // Two slots holding the same material add into one pair, so statistics
-                            // get a single entry per item.
-                            producedPairs = AddCount(producedPairs, dst.itemId, produced);
-                            materialUsedPoints += spent;
-                        }
+                        int produced = (int)want;
+                        dst.count += produced;
+                        double spent = produced * slotCost;
+                        state.materialPartial[outIdx] = Math.Max(0, state.materialPartial[outIdx] - spent);
+                        made += produced;
+                        // Two slots holding the same material add into one pair, so statistics
+                        // get a single entry per item.
+                        producedPairs = AddCount(producedPairs, dst.itemId, produced);
+                        materialUsedPoints += spent;
                     }
                 }
                 // Points bought with consumed matrices but not turned into materials this frame.
@@ -1086,15 +1084,6 @@ namespace DarkFogWorkshop
                 sb.Append(text[i]);
             }
             return sb.ToString();
-        }
-
-        // 显示宽度：汉字 2 格、其余 1 格。
-        private static int DisplayWidth(string text)
-        {
-            int n = 0;
-            for (int i = 0; i < text.Length; i++)
-                n += text[i] > 0x2000 ? 2 : 1;       // CJK 汉字在这套字体里占两个显示格
-            return n;
         }
     }
 }
