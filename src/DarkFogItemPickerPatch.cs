@@ -73,7 +73,7 @@ namespace DarkFogWorkshop
             var curType = AccessTools.Field(typeof(UIItemPicker), "currentType")?.GetValue(picker);
             // If the field is missing or not an int, curType is null and filling goes ahead; only
             // a readable value other than 1 skips it.
-            if (curType is int && (int)curType != 1) return;
+            if (curType is int type && type != 1) return;
 
             var protoObj = AccessTools.Field(typeof(UIItemPicker), "protoArray")?.GetValue(picker);
             var idxObj = AccessTools.Field(typeof(UIItemPicker), "indexArray")?.GetValue(picker);

@@ -51,7 +51,7 @@ namespace DarkFogWorkshop
             // CreditPerMinute reads ModConfig, so this line must stay after Bind. For example,
             // U=7200 with Y=1500% gives 7200 × 15 = 108000 points per minute.
             Log.LogInfo($"U={ModConfig.MatrixPointPerMinute.Value}/分钟  X={ModConfig.ExchangeFactor.Value}  " +
-                $"Y=" + (ModConfig.UseGameTechSpeed.Value ? "存档矩阵转化算力速度" : ModConfig.TechSpeedPercent.Value + "%") +
+                "Y=" + (ModConfig.UseGameTechSpeed.Value ? "存档矩阵转化算力速度" : ModConfig.TechSpeedPercent.Value + "%") +
                 $"  每分钟算力={DarkFogWorkshopPatch.CreditPerMinute():0.##}");
         }
 
