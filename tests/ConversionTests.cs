@@ -2,7 +2,7 @@ using Xunit;
 
 namespace DarkFogWorkshop.Tests
 {
-    /// <summary>J2: the PlanetTransport.GameTick postfix turns slot 1's matrices into the materials of slots 2+.</summary>
+    /// <summary>The PlanetTransport.GameTick postfix turns slot 1's matrices into the materials of slots 2+.</summary>
     public class ConversionTests
     {
         [Fact]

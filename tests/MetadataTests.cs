@@ -3,7 +3,7 @@ using Xunit;
 
 namespace DarkFogWorkshop.Tests
 {
-    /// <summary>J3: the window's toggle switches a station to refill slot 1 from metadata each GameMain.Update.</summary>
+    /// <summary>The window's toggle switches a station to refill slot 1 from metadata each GameMain.Update.</summary>
     public class MetadataTests
     {
         private static Toggle OpenToggle(World world) =>

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace DarkFogWorkshop.Tests
 {
-    /// <summary>J4: a picker opened from a station slot lists the dark fog materials.</summary>
+    /// <summary>A picker opened from a station slot lists the dark fog materials.</summary>
     public class PickerTests
     {
         private static UIItemPicker OpenFromSlot5(World world) =>

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace DarkFogWorkshop.Tests
 {
-    /// <summary>J1 load, J7 config, J8 logs, J9 unload.</summary>
+    /// <summary>Load, config, logs and unload.</summary>
     public class PluginTests
     {
         [Fact]

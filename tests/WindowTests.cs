@@ -6,7 +6,7 @@ using Xunit;
 
 namespace DarkFogWorkshop.Tests
 {
-    /// <summary>J5: the station window shows the workshop's detail; J6: OrbitalRing's exceptions there are caught.</summary>
+    /// <summary>The station window shows the workshop's detail; OrbitalRing's exceptions there are caught.</summary>
     public class WindowTests
     {
         private static Text Detail(UIStationWindow window) =>
